@@ -5,6 +5,7 @@ namespace Brironix.ERPAnalyser.Startup
     using Brironix.ERPAnalyser.Schema;
     using Microsoft.Win32;
     using System;
+    using Environment = System.Environment;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
