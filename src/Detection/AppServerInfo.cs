@@ -21,6 +21,7 @@ namespace Brironix.ERPAnalyser.Detection
             AppServerInfo broker = null;
             foreach (var line in File.Exists(file) ? File.ReadAllLines(file) : new string[0])
             {
+                // A comment line starts with '#', so it is neither a section nor one of the keys.
                 var text = line.Trim();
                 var pair = text.Split(new[] { '=' }, 2).Select(part => part.Trim()).ToArray();
                 if (text.StartsWith("["))
@@ -31,11 +32,11 @@ namespace Brironix.ERPAnalyser.Detection
                         brokers.Add(broker);
                     }
                 }
-                else if (broker != null && !text.StartsWith("#") && pair[0] == "PROPATH")
+                else if (broker != null && pair[0] == "PROPATH")
                 {
                     broker.ProPath = pair[1];
                 }
-                else if (broker != null && !text.StartsWith("#") && pair[0] == "srvrStartupParam")
+                else if (broker != null && pair[0] == "srvrStartupParam")
                 {
                     broker.ParameterFile = Utils.WordAfter(pair[1], "-pf");
                 }
