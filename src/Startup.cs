@@ -90,8 +90,8 @@ namespace Brironix.ERPAnalyser.Startup
             var assName = new AssemblyName(args.Name);
 
             // A plain "Name" request has FullName equal to Name. Only requests that carry a
-            // version, culture or key are retried as "Name.dll", and if that load fails, null lets
-            // the normal resolve failure go ahead.
+            // version, culture or key are retried from the file "Name.dll" in the working folder,
+            // and if that load fails, null lets the normal resolve failure go ahead.
             if (assName.FullName != assName.Name)
             {
                 var library = assName.Name + ".dll";
@@ -99,7 +99,7 @@ namespace Brironix.ERPAnalyser.Startup
                 Assembly assembly;
                 try
                 {
-                    assembly = Assembly.Load(library);
+                    assembly = Assembly.LoadFrom(Path.Combine(Settings.Current.WorkingDirectory, library));
                 }
                 catch
                 {
@@ -257,14 +257,15 @@ namespace Brironix.ERPAnalyser.Startup
         {
             try
             {
-                var rk = Registry.LocalMachine.OpenSubKey(path);
-
-                // A missing key or value gives an empty string rather than null, so callers can
-                // compare with "".
-                if (rk == null) return "";
-                // The cast throws for a value that is not a string, and the catch below records it
-                // and returns "".
-                return (string)rk.GetValue(key) ?? "";
+                using (var rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    // A missing key or value gives an empty string rather than null, so callers can
+                    // compare with "".
+                    if (rk == null) return "";
+                    // The cast throws for a value that is not a string, and the catch below records it
+                    // and returns "".
+                    return (string)rk.GetValue(key) ?? "";
+                }
             }
             catch (Exception exc)
             {

@@ -10,6 +10,8 @@ namespace Brironix.ERPAnalyser.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using System.Reflection;
+    using System.Reflection.Emit;
     using Xunit;
     using Startup = Brironix.ERPAnalyser.Startup.Startup;
 
@@ -55,6 +57,10 @@ namespace Brironix.ERPAnalyser.Tests
             File.WriteAllText(stale = Path.Combine(settings.BackupDirectory, "kept"), "");
             Startup.Initialise();
             Assert.True(settings == Settings.Current && File.Exists(stale));
+
+            var resolved = new AssemblyName("Resolved") { Version = new Version(1, 0) };
+            AppDomain.CurrentDomain.DefineDynamicAssembly(resolved, AssemblyBuilderAccess.Save, settings.WorkingDirectory).Save("Resolved.dll");
+            Assert.Equal(Path.Combine(settings.WorkingDirectory, "Resolved.dll"), Assembly.Load("Resolved, Version=2.0.0.0").Location);
         }
 
         [Fact]
