@@ -71,8 +71,7 @@ namespace Brironix.ERPAnalyser.Startup
                                                        .FirstOrDefault(arg => arg.StartsWith("/WorkingDirectory=", StringComparison.InvariantCultureIgnoreCase));
             if (specifiedWorkingDirectory != null)
             {
-                var x = specifiedWorkingDirectory.Substring("/WorkingDirectory=".Length);
-                Settings.Current.BackupDirectory = x;
+                Settings.Current.BackupDirectory = specifiedWorkingDirectory.Substring("/WorkingDirectory=".Length);
             }
             else
             {
